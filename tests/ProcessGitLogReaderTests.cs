@@ -45,13 +45,7 @@ public sealed class ProcessGitLogReaderTests
 
     private static void Git(string path, params string[] arguments)
     {
-        var startInfo = new ProcessStartInfo("git") { WorkingDirectory = path };
-        foreach (var argument in arguments)
-        {
-            startInfo.ArgumentList.Add(argument);
-        }
-
-        using var process = Process.Start(startInfo)!;
+        using var process = Process.Start(new ProcessStartInfo("git", arguments) { WorkingDirectory = path })!;
         process.WaitForExit();
         Assert.Equal(0, process.ExitCode);
     }
