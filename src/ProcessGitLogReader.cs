@@ -40,9 +40,13 @@ public sealed class ProcessGitLogReader : IGetGitHistory
             UseShellExecute = false,
             CreateNoWindow = true
         };
+        // git's messages in English, so a branch with no commits yet is told from a failure.
+        startInfo.Environment["LC_ALL"] = "C";
 
         using var process = new Process { StartInfo = startInfo };
         process.Start();
+        // git's error output is read alongside, so a full error pipe never blocks git.
+        var errorOutput = process.StandardError.ReadToEndAsync();
 
         using var linkedCancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         // Cancelling the caller's token kills git and its children, so a pending read ends instead
@@ -69,8 +73,18 @@ public sealed class ProcessGitLogReader : IGetGitHistory
             }
         }
 
-        // Reached after all output is read or when the caller disposes the enumerator early; git
-        // may still be running then.
+        // A git that fails (a broken repository, a bad path) is an error, not an empty or partial
+        // history, while a branch with no commits yet has an empty one. A cancelled read stays a
+        // cancellation.
+        await process.WaitForExitAsync(linkedCancellation.Token);
+        linkedCancellation.Token.ThrowIfCancellationRequested();
+        var error = (await errorOutput).Trim();
+        if (process.ExitCode != 0 && !error.Contains("does not have any commits yet"))
+        {
+            throw new InvalidOperationException(error);
+        }
+
+        // Reached only after git has exited above; kept as a best-effort guard.
         if (!process.HasExited)
         {
             try

@@ -26,11 +26,23 @@ public sealed class ProcessGitLogReaderTests
     }
 
     [Fact]
-    public async Task YieldsNothingForBlankPathOrFolderWithoutGit()
+    public async Task YieldsNothingForBlankPathFolderWithoutGitOrRepositoryWithoutCommits()
     {
         var reader = new ProcessGitLogReader();
         Assert.Empty(await reader.GetHistoryAsync(" ").ToListAsync());
-        Assert.Empty(await reader.GetHistoryAsync(Directory.CreateTempSubdirectory().FullName).ToListAsync());
+        var path = Directory.CreateTempSubdirectory().FullName;
+        Assert.Empty(await reader.GetHistoryAsync(path).ToListAsync());
+        Git(path, "init");
+        Assert.Empty(await reader.GetHistoryAsync(path).ToListAsync());
+    }
+
+    [Fact]
+    public async Task FailingGitThrowsInsteadOfYieldingNothing()
+    {
+        var path = Directory.CreateTempSubdirectory().FullName;
+        Directory.CreateDirectory(Path.Combine(path, ".git"));
+        await Assert.ThrowsAsync<InvalidOperationException>(
+            async () => await new ProcessGitLogReader().GetHistoryAsync(path).ToListAsync());
     }
 
     [Fact]
